@@ -73,7 +73,6 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
             AllowAutoRedirect = false,
             AutomaticDecompression = System.Net.DecompressionMethods.GZip
                 | System.Net.DecompressionMethods.Deflate
-                | System.Net.DecompressionMethods.Brotli
         };
         // The client never times out by itself. Each call instead gets a deadline token from
         // CreateDeadline.
@@ -121,8 +120,8 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
         bool completed = false;
         try
         {
-            await using var input = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
-            await using var output = new FileStream(targetFile, FileMode.Create, FileAccess.Write, FileShare.None,
+            using var input = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+            using var output = new FileStream(targetFile, FileMode.Create, FileAccess.Write, FileShare.None,
                 131072, FileOptions.Asynchronous | FileOptions.SequentialScan);
             var buffer = new byte[131072];
             long received = 0;
@@ -184,7 +183,7 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
         // or misreported responses.
         if (expectedLength > 0 && expectedLength > maxBytes)
             throw new HttpRequestException("Release feed exceeds the size limit.");
-        await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+        using var stream = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
         using var buffer = new MemoryStream();
         var chunk = new byte[32 * 1024];
         while (true)
@@ -237,7 +236,7 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
                 or System.Net.HttpStatusCode.Redirect
                 or System.Net.HttpStatusCode.RedirectMethod
                 or System.Net.HttpStatusCode.TemporaryRedirect
-                or System.Net.HttpStatusCode.PermanentRedirect)
+                or (System.Net.HttpStatusCode)308)
             {
                 var location = response.Headers.Location;
                 response.Dispose();
@@ -275,7 +274,7 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
         double timeoutMinutes,
         CancellationToken external)
     {
-        var seconds = double.IsFinite(timeoutMinutes) && timeoutMinutes > 0
+        var seconds = !double.IsNaN(timeoutMinutes) && !double.IsInfinity(timeoutMinutes) && timeoutMinutes > 0
             ? Math.Clamp(timeoutMinutes * 60, 1, 3600) : 1800;
         // Linked to the caller's token, so either an external cancel or the deadline stops the
         // request.
@@ -516,7 +515,7 @@ static class Program
                 worker.Refresh();
                 // Request the window close, but do not claim success until
                 // this exact process exits.
-                if (worker.CloseMainWindow()) return worker.WaitForExit(TimeSpan.FromSeconds(15));
+                if (worker.CloseMainWindow()) return worker.WaitForExit(15000);
             }
             catch (InvalidOperationException) { return true; }
             catch (System.ComponentModel.Win32Exception) { return false; }
