@@ -377,7 +377,7 @@ static class Program
             child.WaitForExit();
             // Exit code 23 makes the launcher start one more worker with skipKernelUpdate set.
             // That worker's exit code becomes the launcher's, so the loop cannot repeat.
-            if (child.ExitCode == 23)
+            if (child.ExitCode == KernelUpdatedExitCode)
             {
                 using var update = StartPowerShell(appDir, diagnostics, skipKernelUpdate: true);
                 if (update is null) return 1;
