@@ -539,11 +539,11 @@ static class Program
     {
             // Named per session, so a manual check and a startup check never show two dialogs.
             // WaitOne(0) does not block, and a second caller simply returns.
-            using var workerLock = new Mutex(false, @"Local\Snapsave.CheckUpdates");
+            using var checkLock = new Mutex(false, @"Local\Snapsave.CheckUpdates");
             bool locked;
             // An abandoned mutex still grants ownership, so a crashed earlier check does not block
             // updates.
-            try { locked = workerLock.WaitOne(0); }
+            try { locked = checkLock.WaitOne(0); }
             catch (AbandonedMutexException) { locked = true; }
             if (!locked) return;
             try
@@ -581,7 +581,6 @@ static class Program
             }
             string current = manager.CurrentVersion.ToString();
             bool dark = UsesDarkTheme(userData);
-            var restored = preferences;
             // Writes the current preferences object to the same file it was read from.
             void Save() => preferences.Save(preferencesPath);
             Task<UpdateInfo?> check()
@@ -596,7 +595,7 @@ static class Program
                 };
             // Without a callback the dialog is told the app can never restart in the background.
             Func<bool> canRestartInBackground = canRestart ?? (static () => false);
-            using var dialog = new UpdateDialog(current, dark, restored, Save, check, download, canRestartInBackground,
+            using var dialog = new UpdateDialog(current, dark, preferences, Save, check, download, canRestartInBackground,
                 openInBackground, closeRunningApp is not null);
             // The manual path starts a fresh check. The automatic path shows the release already
             // found.
@@ -624,7 +623,7 @@ static class Program
                 if (manual) MessageBox.Show("检查更新失败，请稍后重试。", "秒存 更新",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            finally { workerLock.ReleaseMutex(); }
+            finally { checkLock.ReleaseMutex(); }
     }
 
     private static bool UsesDarkTheme(string userData)
