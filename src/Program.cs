@@ -9,6 +9,7 @@
  * running app is closed only after the user picks a release to apply.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -76,34 +77,34 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
         };
         // The client never times out by itself. Each call instead gets a deadline token from
         // CreateDeadline.
-        _client = new HttpClient(handler) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+        _client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
     }
 
-    public async System.Threading.Tasks.Task<string> DownloadString(
+    public async Task<string> DownloadString(
         string url,
-        System.Collections.Generic.IDictionary<string, string>? headers = null,
+        IDictionary<string, string>? headers = null,
         double timeout = 30)
     {
-        var bytes = await ReadBoundedAsync(url, headers, timeout, MaxFeedBytes, System.Threading.CancellationToken.None)
+        var bytes = await ReadBoundedAsync(url, headers, timeout, MaxFeedBytes, CancellationToken.None)
             .ConfigureAwait(false);
         // The decoder throws on invalid UTF-8 rather than substituting characters, so a corrupt
         // feed fails the check.
         return new UTF8Encoding(false, true).GetString(bytes);
     }
 
-    public System.Threading.Tasks.Task<byte[]> DownloadBytes(
+    public Task<byte[]> DownloadBytes(
         string url,
-        System.Collections.Generic.IDictionary<string, string>? headers = null,
+        IDictionary<string, string>? headers = null,
         double timeout = 30)
-        => ReadBoundedAsync(url, headers, timeout, MaxFeedBytes, System.Threading.CancellationToken.None);
+        => ReadBoundedAsync(url, headers, timeout, MaxFeedBytes, CancellationToken.None);
 
-    public async System.Threading.Tasks.Task DownloadFile(
+    public async Task DownloadFile(
         string url,
         string targetFile,
         Action<int> progress,
-        System.Collections.Generic.IDictionary<string, string>? headers = null,
+        IDictionary<string, string>? headers = null,
         double timeout = 30,
-        System.Threading.CancellationToken cancelToken = default)
+        CancellationToken cancelToken = default)
     {
         // The deadline covers the whole transfer, not just the headers. A slow package download
         // that runs past it is cancelled and its partial file removed.
@@ -169,12 +170,12 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task<byte[]> ReadBoundedAsync(
+    private async Task<byte[]> ReadBoundedAsync(
         string url,
-        System.Collections.Generic.IDictionary<string, string>? headers,
+        IDictionary<string, string>? headers,
         double timeout,
         long maxBytes,
-        System.Threading.CancellationToken cancelToken)
+        CancellationToken cancelToken)
     {
         using var deadline = CreateDeadline(timeout, cancelToken);
         using var response = await SendFollowingSafeRedirectsAsync(url, headers, deadline.Token).ConfigureAwait(false);
@@ -199,10 +200,10 @@ sealed class CysavanTokenDownloader : IFileDownloader, IDisposable
         return buffer.ToArray();
     }
 
-    private async System.Threading.Tasks.Task<HttpResponseMessage> SendFollowingSafeRedirectsAsync(
+    private async Task<HttpResponseMessage> SendFollowingSafeRedirectsAsync(
         string url,
-        System.Collections.Generic.IDictionary<string, string>? headers,
-        System.Threading.CancellationToken cancellationToken)
+        IDictionary<string, string>? headers,
+        CancellationToken cancellationToken)
     {
         // Only absolute HTTPS URLs without user info are sent, including the first URL that
         // Velopack supplies.
@@ -436,7 +437,7 @@ static class Program
 
     private static bool WaitForStartup(Process child, EventWaitHandle readyEvent)
     {
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         // Polls in 100 ms steps so a worker that exits early is noticed without waiting the full
         // 30 seconds.
         while (!child.HasExited && stopwatch.Elapsed < TimeSpan.FromSeconds(30))
@@ -505,7 +506,7 @@ static class Program
         if (worker is null) return true;
         // CloseMainWindow returns before its asynchronous close message is
         // delivered. Retry briefly for a newly opened main window.
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         while (stopwatch.Elapsed < TimeSpan.FromSeconds(10))
         {
             try
