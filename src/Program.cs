@@ -538,93 +538,93 @@ static class Program
         Func<bool>? shouldOffer = null,
         Func<bool>? closeRunningApp = null)
     {
-            // Named per session, so a manual check and a startup check never show two dialogs.
-            // WaitOne(0) does not block, and a second caller simply returns.
-            using var checkLock = new Mutex(false, @"Local\Snapsave.CheckUpdates");
-            bool locked;
-            // An abandoned mutex still grants ownership, so a crashed earlier check does not block
-            // updates.
-            try { locked = checkLock.WaitOne(0); }
-            catch (AbandonedMutexException) { locked = true; }
-            if (!locked) return;
-            try
-            {
-            var preferencesPath = Path.Combine(userData, "update-preferences.json");
-            var preferences = UpdatePreferences.Read(preferencesPath);
-            var token = ReadUpdateToken(userData);
-            // Automatic checks without a valid token stay silent. A manual check continues so the
-            // dialog can show the license error from check().
-            if (token is null && !manual) return;
-            var feedBase = new Uri($"{CysavanOrigin}{FeedPath}");
-            using var cysavanDownloader = token is null ? null : new CysavanTokenDownloader(feedBase, token);
-            var source = new SimpleWebSource(feedBase, cysavanDownloader, 0.25);
-            // Sets Velopack's MaximumDeltasBeforeFallback to -1.
-            var options = new UpdateOptions { MaximumDeltasBeforeFallback = -1 };
-            var manager = new UpdateManager(source, options);
-            if (!manager.IsInstalled)
-            {
-                if (manual) MessageBox.Show("请运行已安装的秒存来检查更新。", "秒存 更新");
-                return;
-            }
-            // With auto-check turned off, the automatic path still continues when a release is
-            // waiting for restart.
-            if (!manual && !preferences.AutoCheck && manager.UpdatePendingRestart is null) return;
-            // The automatic path checks synchronously first, so a dialog appears only when there
-            // is something to offer. The manual path lets the dialog run the check and show its
-            // progress.
-            var earlyRelease = manual ? null : manager.CheckForUpdates();
-            if (!manual)
-            {
-                // Nothing is shown when there is no release, when the release equals the version
-                // the user chose to skip, or when the app has already exited.
-                if (earlyRelease is null || earlyRelease.TargetFullRelease.Version.ToString() == preferences.SkippedVersion
-                    || shouldOffer is not null && !shouldOffer()) return;
-            }
-            string current = manager.CurrentVersion.ToString();
-            bool dark = UsesDarkTheme(userData);
-            // Writes the current preferences object to the same file it was read from.
-            void Save() => preferences.Save(preferencesPath);
-            Task<UpdateInfo?> check()
-                => token is null ? Task.FromException<UpdateInfo?>(new InvalidOperationException("An active license is required"))
-                    : manager.CheckForUpdatesAsync();
-            Func<UpdateInfo, Action<int>, CancellationToken, Task> download =
-                async (release, onProgress, cancel) =>
+        // Named per session, so a manual check and a startup check never show two dialogs.
+        // WaitOne(0) does not block, and a second caller simply returns.
+        using var checkLock = new Mutex(false, @"Local\Snapsave.CheckUpdates");
+        bool locked;
+        // An abandoned mutex still grants ownership, so a crashed earlier check does not block
+        // updates.
+        try { locked = checkLock.WaitOne(0); }
+        catch (AbandonedMutexException) { locked = true; }
+        if (!locked) return;
+        try
+        {
+                var preferencesPath = Path.Combine(userData, "update-preferences.json");
+                var preferences = UpdatePreferences.Read(preferencesPath);
+                var token = ReadUpdateToken(userData);
+                // Automatic checks without a valid token stay silent. A manual check continues so the
+                // dialog can show the license error from check().
+                if (token is null && !manual) return;
+                var feedBase = new Uri($"{CysavanOrigin}{FeedPath}");
+                using var cysavanDownloader = token is null ? null : new CysavanTokenDownloader(feedBase, token);
+                var source = new SimpleWebSource(feedBase, cysavanDownloader, 0.25);
+                // Sets Velopack's MaximumDeltasBeforeFallback to -1.
+                var options = new UpdateOptions { MaximumDeltasBeforeFallback = -1 };
+                var manager = new UpdateManager(source, options);
+                if (!manager.IsInstalled)
                 {
-                    // Package transfer may be slower than a metadata request.
-                    source.Timeout = 30;
-                    await manager.DownloadUpdatesAsync(release, onProgress, cancel);
-                };
-            // Without a callback the dialog is told the app can never restart in the background.
-            Func<bool> canRestartInBackground = canRestart ?? (static () => false);
-            using var dialog = new UpdateDialog(current, dark, preferences, Save, check, download, canRestartInBackground,
-                openInBackground, closeRunningApp is not null);
-            // The manual path starts a fresh check. The automatic path shows the release already
-            // found.
-            if (earlyRelease is null) dialog.StartCheck(); else dialog.Offer(earlyRelease);
-            dialog.ShowDialog();
-            // ApplyRelease is set only when the user chose to install. Closing or declining the
-            // dialog leaves it null and nothing more happens.
-            if (dialog.ApplyRelease is not null)
-            {
-                // The running app must exit before files are replaced. If it will not close,
-                // installation is abandoned with a warning.
-                if (closeRunningApp is not null && !closeRunningApp())
-                {
-                    MessageBox.Show("秒存主窗口暂时无法关闭，更新尚未安装。请关闭主窗口后重试。",
-                        "秒存 更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    if (manual) MessageBox.Show("请运行已安装的秒存来检查更新。", "秒存 更新");
                     return;
                 }
-                // Hands the chosen release to Velopack to apply and restart the app.
-                manager.ApplyUpdatesAndRestart(dialog.ApplyRelease);
-            }
-            }
-            catch
-            {
-                // Automatic checks fail silently. Only a manual check shows a warning.
-                if (manual) MessageBox.Show("检查更新失败，请稍后重试。", "秒存 更新",
-                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-            finally { checkLock.ReleaseMutex(); }
+                // With auto-check turned off, the automatic path still continues when a release is
+                // waiting for restart.
+                if (!manual && !preferences.AutoCheck && manager.UpdatePendingRestart is null) return;
+                // The automatic path checks synchronously first, so a dialog appears only when there
+                // is something to offer. The manual path lets the dialog run the check and show its
+                // progress.
+                var earlyRelease = manual ? null : manager.CheckForUpdates();
+                if (!manual)
+                {
+                    // Nothing is shown when there is no release, when the release equals the version
+                    // the user chose to skip, or when the app has already exited.
+                    if (earlyRelease is null || earlyRelease.TargetFullRelease.Version.ToString() == preferences.SkippedVersion
+                        || shouldOffer is not null && !shouldOffer()) return;
+                }
+                string current = manager.CurrentVersion.ToString();
+                bool dark = UsesDarkTheme(userData);
+                // Writes the current preferences object to the same file it was read from.
+                void Save() => preferences.Save(preferencesPath);
+                Task<UpdateInfo?> check()
+                    => token is null ? Task.FromException<UpdateInfo?>(new InvalidOperationException("An active license is required"))
+                        : manager.CheckForUpdatesAsync();
+                Func<UpdateInfo, Action<int>, CancellationToken, Task> download =
+                    async (release, onProgress, cancel) =>
+                    {
+                        // Package transfer may be slower than a metadata request.
+                        source.Timeout = 30;
+                        await manager.DownloadUpdatesAsync(release, onProgress, cancel);
+                    };
+                // Without a callback the dialog is told the app can never restart in the background.
+                Func<bool> canRestartInBackground = canRestart ?? (static () => false);
+                using var dialog = new UpdateDialog(current, dark, preferences, Save, check, download, canRestartInBackground,
+                    openInBackground, closeRunningApp is not null);
+                // The manual path starts a fresh check. The automatic path shows the release already
+                // found.
+                if (earlyRelease is null) dialog.StartCheck(); else dialog.Offer(earlyRelease);
+                dialog.ShowDialog();
+                // ApplyRelease is set only when the user chose to install. Closing or declining the
+                // dialog leaves it null and nothing more happens.
+                if (dialog.ApplyRelease is not null)
+                {
+                    // The running app must exit before files are replaced. If it will not close,
+                    // installation is abandoned with a warning.
+                    if (closeRunningApp is not null && !closeRunningApp())
+                    {
+                        MessageBox.Show("秒存主窗口暂时无法关闭，更新尚未安装。请关闭主窗口后重试。",
+                            "秒存 更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        return;
+                    }
+                    // Hands the chosen release to Velopack to apply and restart the app.
+                    manager.ApplyUpdatesAndRestart(dialog.ApplyRelease);
+                }
+        }
+        catch
+        {
+            // Automatic checks fail silently. Only a manual check shows a warning.
+            if (manual) MessageBox.Show("检查更新失败，请稍后重试。", "秒存 更新",
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+        finally { checkLock.ReleaseMutex(); }
     }
 
     private static bool UsesDarkTheme(string userData)
