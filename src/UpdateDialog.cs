@@ -119,7 +119,6 @@ sealed class UpdateDialog : Form
 
     private async void Download(UpdateInfo release)
     {
-        _progress.Value = 0;
         _progress.Visible = true;
         SetState("正在下载更新…", NewButton("取消", Close), UseInBackground());
         // Progress<int> is made on the UI thread, so reports from the download's thread are
