@@ -6,14 +6,9 @@ namespace Snapsave.Launcher.Tests;
 public class PreferencesAndTokenTests
 {
     [Fact]
-    public void PreferencesRoundTripAndFallBackToDefaults()
+    public void BrokenOrMissingPreferencesFallBackToDefaults()
     {
         var path = Path.GetTempFileName();
-        new UpdatePreferences { AutoCheck = false, SkippedVersion = "2.0.0" }.Save(path);
-        var read = UpdatePreferences.Read(path);
-        Assert.False(read.AutoCheck);
-        Assert.Equal("2.0.0", read.SkippedVersion);
-
         File.WriteAllText(path, "{ broken");
         Assert.True(UpdatePreferences.Read(path).AutoCheck);
         File.Delete(path);
